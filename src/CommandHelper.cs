@@ -263,7 +263,7 @@ namespace ImgTagSynchronizer
                     // in the same file still point at the same tags.
                     int iIndex = (int)alImgTagsIndex[i];
                     
-                    int iLastSlash = sFile.LastIndexOf("\\");
+                    int iLastSlash = sFile.LastIndexOf(Path.DirectorySeparatorChar);
                     string sOriginalPathLocation = sFile.Substring(0, iLastSlash + 1);
 
                     
@@ -331,8 +331,8 @@ namespace ImgTagSynchronizer
                     else
                     {
                         // Relative src values are resolved against the current directory, so it is
-                        // set to the folder of the page being processed. With a trailing
-                        // backslash, "C:\site\a.html" gives "C:\site\".
+                        // set to the folder of the page being processed. The separator is kept at
+                        // the end, so "C:\site\a.html" gives "C:\site\".
                         Environment.CurrentDirectory = sOriginalPathLocation;
 
                         //Get the image already on local disk
