@@ -234,9 +234,9 @@ namespace ImgTagSynchronizer
             // This must keep the exact pattern used to build the list, or the stored positions
             // would select different tags.
             Regex rxImgTags = new Regex(@"<img\s[^>]+?>", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
-            Regex rxSrc = new Regex("\\s+src\\s*=\\s*[\"']{0,1}(?<val>.*?)[\"']{0,1}[\\s>]", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-            Regex rxHeight = new Regex("\\s+height\\s*=\\s*[\"']{0,1}(?<val>.*?)[\"']{0,1}[\\s>]", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-            Regex rxWidth = new Regex("\\s+width\\s*=\\s*[\"']{0,1}(?<val>.*?)[\"']{0,1}[\\s>]", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            Regex rxSrc = new Regex("\\s+src\\s*=\\s*[\"']{0,1}(?<val>.*?)[\"']{0,1}(?:[\\s>]|/>)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            Regex rxHeight = new Regex("\\s+height\\s*=\\s*[\"']{0,1}(?<val>.*?)[\"']{0,1}(?:[\\s>]|/>)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            Regex rxWidth = new Regex("\\s+width\\s*=\\s*[\"']{0,1}(?<val>.*?)[\"']{0,1}(?:[\\s>]|/>)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
             for (int i = 0; i < imgTags.Count; i++)
             {

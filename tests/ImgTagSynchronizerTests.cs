@@ -76,13 +76,13 @@ namespace ImgTagSynchronizer.Tests
         {
             Picture("img/a.png", 30, 20);
             Picture("sub/c.png", 12, 9);
-            Page("index.html", "<p><img src=\"img/a.png\" alt=\"a\"></p>\n<IMG SRC='img/a.png' height=\"1\" width='2' >");
+            Page("index.html", "<p><img src=\"img/a.png\" alt=\"a\"></p>\n<IMG SRC='img/a.png' height=\"1\" width='2' >\n<img src=\"img/a.png\" height=\"1\"/>");
             Page("sub/page.htm", "<img src=\"c.png\" height=4 >");
 
             string sOutput;
             Assert.Equal(0, Run(out sOutput, sRoot));
 
-            Assert.Contains("<p><img width=\"30\"  height=\"20\"  src=\"img/a.png\" alt=\"a\"></p>\n<IMG SRC='img/a.png' height=\"20\" width='30' >", Read("index.html"));
+            Assert.Contains("<p><img width=\"30\"  height=\"20\"  src=\"img/a.png\" alt=\"a\"></p>\n<IMG SRC='img/a.png' height=\"20\" width='30' >\n<img width=\"30\"  src=\"img/a.png\" height=\"20\"/>", Read("index.html"));
             Assert.Contains("<img width=\"12\"  src=\"c.png\" height=9 >", Read("sub/page.htm"));
         }
 
