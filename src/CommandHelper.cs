@@ -183,20 +183,21 @@ namespace ImgTagSynchronizer
             //Read all document files
             for (int i = 0; i < files.Count; i++)
             {
-                // Passing true lets the reader detect the encoding from a byte order mark.
-                StreamReader reader = new StreamReader(files[i].ToString(), true);
+                StreamReader reader = null;
                 try{
                 string ss = "";
 
                 try
                 {
+                    // Passing true lets the reader detect the encoding from a byte order mark.
+                    reader = new StreamReader(files[i].ToString(), true);
                     //Read the whole text from file
                     ss = reader.ReadToEnd();
 
                 }
                 catch (Exception ex)
                 {
-                    // Read failures are collected rather than stopping, so the other files are
+                    // Open and read failures are collected rather than stopping, so the other files are
                     // still scanned.
                     sError += "Could not read file " + (files[i]).ToString();
                 }

@@ -173,9 +173,15 @@ namespace ImgTagSynchronizer.Tests
 
             Picture("a.png", 3, 2);
             Page("index.html", "<img src=\"missing.png\"> <img src=\"a.png\">");
+            // A page that cannot be opened, here a link to nothing, is reported and the others go on.
+            using (Process p = Process.Start("ln", "-s \"" + Path.Combine(sRoot, "none.html") + "\" \"" + Path.Combine(sRoot, "gone.html") + "\""))
+            {
+                p.WaitForExit();
+            }
 
             Assert.NotEqual(0, Run(out sOutput, sRoot));
             Assert.Contains("Error occured for item :" + Path.Combine(sRoot, "index.html") + " <img src=\"missing.png\">", sOutput);
+            Assert.Contains("Could not read file " + Path.Combine(sRoot, "gone.html"), sOutput);
             Assert.Contains("Usage :", sOutput);
             Assert.Contains("<img src=\"missing.png\"> <img width=\"3\"  height=\"2\"  src=\"a.png\">", Read("index.html"));
         }
