@@ -197,8 +197,8 @@ namespace ImgTagSynchronizer
                 }
                 catch (Exception ex)
                 {
-                    // Open and read failures are collected rather than stopping, so the other files are
-                    // still scanned.
+                    // Open and read failures are collected rather than stopping, so the other
+                    // files are still scanned.
                     sError += "Could not read file " + (files[i]).ToString();
                 }
 
