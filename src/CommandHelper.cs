@@ -35,7 +35,7 @@ namespace ImgTagSynchronizer
             ArrayList files = new ArrayList();            
             string strFileFilter = "";
             bool bNoSubDirectories = false;
-            bool bNoExisting = false;;
+            bool bNoExisting = false;
 
             for (int i = 0; i < args.Length; i++)
             {
