@@ -199,7 +199,7 @@ namespace ImgTagSynchronizer
                 {
                     // Open and read failures are collected rather than stopping, so the other
                     // files are still scanned.
-                    sError += "Could not read file " + (files[i]).ToString();
+                    sError += "Could not read file " + files[i].ToString();
                 }
 
                 #region "Loop through Regex matches"
@@ -212,12 +212,12 @@ namespace ImgTagSynchronizer
                         // alImgTagsIndex runs parallel to imgTags, so entry i of each describes
                         // the same tag and both lists must always be added to together.
                         alImgTagsIndex.Add(n);
-                        imgTags.Add((files[i]).ToString() + " " + matches[n].Value);
+                        imgTags.Add(files[i].ToString() + " " + matches[n].Value);
                     }
                 }
                 catch(Exception ex)
                 {
-                    sError += "Invalid regular expression " + (paths[i]).ToString();
+                    sError += "Invalid regular expression " + paths[i];
                 }
                 #endregion
                 }
@@ -247,15 +247,15 @@ namespace ImgTagSynchronizer
                     //imgTags[i] is a string that contains the file and the img tag
                     //alImgTagsIndex tracks the position of the img tag among the img tags of its file
                     
-                    int iIndexOfImgTag = imgTags[i].ToString().ToLower().LastIndexOf(" <img");
+                    int iIndexOfImgTag = imgTags[i].ToLower().LastIndexOf(" <img");
                     
                     if (iIndexOfImgTag < 0)
                     {
-                        sError += "Error. Could not find img tag for item " + imgTags[i].ToString();
+                        sError += "Error. Could not find img tag for item " + imgTags[i];
                         continue;
                     }
                     
-                    string sFile = imgTags[i].ToString().Substring(0, iIndexOfImgTag);
+                    string sFile = imgTags[i].Substring(0, iIndexOfImgTag);
                     
                     // The number stored for this item is the tag's position among the matches of
                     // its own file. It only picks the same tag because rxImgTags uses the same
@@ -302,7 +302,7 @@ namespace ImgTagSynchronizer
                     //The item is not found if there are fewer matches than the img tag index
                     if (imgMatches.Count < iIndex)
                     {
-                        sError += "Error. Item was not found : " + imgTags[i].ToString();
+                        sError += "Error. Item was not found : " + imgTags[i];
                         continue;
                     }
 
@@ -415,7 +415,7 @@ namespace ImgTagSynchronizer
                 }
                 catch (Exception ex)
                 {
-                    sError += "Error occured for item :" + (imgTags[i]).ToString() + "\n\n" + (ex).ToString();
+                    sError += "Error occured for item :" + imgTags[i] + "\n\n" + ex.ToString();
                 }
 
 
