@@ -185,14 +185,14 @@ namespace ImgTagSynchronizer
             {
                 StreamReader reader = null;
                 try{
-                string ss = "";
+                string sFileText = "";
 
                 try
                 {
                     // Passing true lets the reader detect the encoding from a byte order mark.
                     reader = new StreamReader(files[i].ToString(), true);
                     //Read the whole text from file
-                    ss = reader.ReadToEnd();
+                    sFileText = reader.ReadToEnd();
 
                 }
                 catch (Exception ex)
@@ -206,7 +206,7 @@ namespace ImgTagSynchronizer
                 try
                 {
                     //check each match
-                    MatchCollection matches = rx.Matches(ss);
+                    MatchCollection matches = rx.Matches(sFileText);
                     for (int n = 0; n < matches.Count; n++)
                     {
                         // alImgTagsIndex runs parallel to imgTags, so entry i of each describes
